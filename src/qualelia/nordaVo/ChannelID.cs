@@ -92,14 +92,14 @@ namespace qualelia.nordaVo
         }
 
         /// <summary>
-        /// This constructor leaves m_subChannelNr at 0, not -1, and never sets m_tag-dependent
-        /// flags. The SubChannelNumber getter therefore returns 0 for such ids.
+        /// A plain channel, not a subchannel: SubChannelNumber is -1.
         /// </summary>
         public ChannelID(int moduleNumber, int numberInModule, bool digital)
         {
             m_digital = digital;
             m_moduleNr = moduleNumber;
             m_nrInModule = numberInModule;
+            m_subChannelNr = -1;
             m_isSubChannel = false;
             m_tag = "";
         }
@@ -109,6 +109,7 @@ namespace qualelia.nordaVo
             m_digital = digital;
             m_moduleNr = moduleNumber;
             m_nrInModule = numberInModule;
+            m_subChannelNr = -1;
             m_isSubChannel = false;
             m_tag = String.IsNullOrEmpty(tag) ? "" : tag;
         }
@@ -123,7 +124,7 @@ namespace qualelia.nordaVo
             m_expressionNr = exprNr;
         }
 
-        private ChannelID() {}
+        private ChannelID() { m_tag = ""; }
 
         /// <summary>
         /// Module number
@@ -284,8 +285,7 @@ namespace qualelia.nordaVo
                 throw new ArgumentNullException();
 
             ChannelID result = null;
-            // TryParse is not shown in this file. Parse throws FormatException whenever it returns
-            // false.
+            // Parse throws FormatException whenever TryParse returns false.
             if (TryParse(s, ref result))
                 return result;
             throw new FormatException("Could not parse id: " + s);

@@ -8,7 +8,7 @@ namespace qualelia.nordaVo
     unsafe partial class ModuleEnumerator : IEnumerator<KeyValuePair<Int32, QualeliaModuleReader>>
     {
         /// <summary>
-        /// Native 4-byte iterator into the module list of the file; null until the first MoveNext
+        /// Native pointer-sized iterator into the module list of the file; null until the first MoveNext
         /// or Reset.
         /// </summary>
         dx* pIt;
@@ -24,7 +24,7 @@ namespace qualelia.nordaVo
         void disposeManaged()
         {
             if (pIt != null)
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
         }
 
 
@@ -34,7 +34,7 @@ namespace qualelia.nordaVo
             {
                 // The first MoveNext allocates the iterator and places it at the first module;
                 // later calls advance it.
-                pIt = (dx*)Module1.@new(4);
+                pIt = (dx*)Module1.@new((uint)sizeof(void*));
                 if (pIt != null)
                 {
                     // Offset 136 in the native file holds the module list head; the iterator
@@ -86,10 +86,10 @@ namespace qualelia.nordaVo
         {
             if (pIt != null)
             {
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
             }
 
-            pIt = (dx*)Module1.@new(4);
+            pIt = (dx*)Module1.@new((uint)sizeof(void*));
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);

@@ -34,9 +34,9 @@ namespace qualelia.nordaVo
         public virtual Boolean IsReadOnly { get { return true; } }
 
         /// <summary>
-        /// Offset 140 of the native file holds the module count next to the list head at 136.
+        /// The module count follows the list head pointer at offset 136 of the native file.
         /// </summary>
-        public virtual int Count { get { return *(int*)(((byte*)m_reader.m_file) + 140); } }
+        public virtual int Count { get { return *(int*)(((byte*)m_reader.m_file) + 136 + sizeof(void*)); } }
 
         unsafe public virtual Boolean Contains(Int32 key)
         {
@@ -55,6 +55,12 @@ namespace qualelia.nordaVo
         public virtual System.Collections.IEnumerator EnumeratorNonGeneric()
         {
             return new ModuleKeyEnumerator(m_reader);
+        }
+
+        public virtual void CopyTo(Int32[] array, int arrayIndex)
+        {
+            foreach (Int32 item in this)
+                array[arrayIndex++] = item;
         }
 
         #region IEnumerable Members

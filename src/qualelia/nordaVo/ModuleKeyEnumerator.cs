@@ -8,7 +8,7 @@ namespace qualelia.nordaVo
     unsafe partial class ModuleKeyEnumerator : IEnumerator<Int32>
     {
         /// <summary>
-        /// Native 4-byte iterator into the module list; null until MoveNext or Reset allocates it.
+        /// Native pointer-sized iterator into the module list; null until MoveNext or Reset allocates it.
         /// </summary>
         dx* pIt;
 
@@ -24,7 +24,7 @@ namespace qualelia.nordaVo
         void disposeManaged()
         {
             if (pIt != null)
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
         }
 
 
@@ -36,7 +36,7 @@ namespace qualelia.nordaVo
         {
             if (pIt == null)
             {
-                pIt = (dx*)Module1.@new(4);
+                pIt = (dx*)Module1.@new((uint)sizeof(void*));
                 if (pIt != null)
                 {
                     fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);
@@ -64,9 +64,9 @@ namespace qualelia.nordaVo
         public virtual void Reset()
         {
             if (pIt != null)
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
 
-            pIt = (dx*)Module1.@new(4);
+            pIt = (dx*)Module1.@new((uint)sizeof(void*));
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);

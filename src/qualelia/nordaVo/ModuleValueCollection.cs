@@ -33,9 +33,9 @@ namespace qualelia.nordaVo
         public virtual Boolean IsReadOnly { get { return true; } }
 
         /// <summary>
-        /// Same native count as the key collection, read from offset 140.
+        /// Same native count as the key collection, read right after the list head pointer at 136.
         /// </summary>
-        public virtual Int32 Count { get { return *(int*)(((byte*)m_reader.m_file) + 140); } }
+        public virtual Int32 Count { get { return *(int*)(((byte*)m_reader.m_file) + 136 + sizeof(void*)); } }
 
         /// <summary>
         /// Matches by module number only, so any reader with the same number counts as contained; a
@@ -57,6 +57,12 @@ namespace qualelia.nordaVo
         public virtual System.Collections.IEnumerator EnumeratorNonGeneric()
         {
             return new ModuleValueEnumerator(m_reader);
+        }
+
+        public virtual void CopyTo(QualeliaModuleReader[] array, int arrayIndex)
+        {
+            foreach (QualeliaModuleReader item in this)
+                array[arrayIndex++] = item;
         }
 
         #region IEnumerable Members

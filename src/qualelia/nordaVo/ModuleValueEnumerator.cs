@@ -8,7 +8,7 @@ namespace qualelia.nordaVo
     unsafe partial class ModuleValueEnumerator : IEnumerator<QualeliaModuleReader>
     {
         /// <summary>
-        /// Native 4-byte iterator into the module list; it is freed only by Dispose or replaced by
+        /// Native pointer-sized iterator into the module list; it is freed only by Dispose or replaced by
         /// Reset.
         /// </summary>
         dx* pIt;
@@ -25,7 +25,7 @@ namespace qualelia.nordaVo
         void disposeManaged()
         {
             if (pIt != null)
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
         }
 
 
@@ -37,7 +37,7 @@ namespace qualelia.nordaVo
         {
             if (pIt == null)
             {
-                pIt = (dx*)Module1.@new(4);
+                pIt = (dx*)Module1.@new((uint)sizeof(void*));
                 if (pIt != null)
                 {
                     fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);
@@ -82,9 +82,9 @@ namespace qualelia.nordaVo
         public virtual void Reset()
         {
             if (pIt != null)
-                Module1.delete((void*)pIt, 4);
+                Module1.delete((void*)pIt, (uint)sizeof(void*));
 
-            pIt = (dx*)Module1.@new(4);
+            pIt = (dx*)Module1.@new((uint)sizeof(void*));
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);

@@ -53,6 +53,23 @@ namespace qualelia.nordaVo
             m_infofields = src.m_infofields;
         }
 
+        /// <summary>
+        /// Builds the reader of a module of an open file; name and icon index come from the
+        /// module header's "name" and "imageindex" fields.
+        /// </summary>
+        unsafe internal QualeliaModuleReader(QualeliaFileReader reader, int module)
+        {
+            m_reader = reader;
+            m_file = reader.m_file;
+            m_bFileClosed = reader.m_bFileClosed;
+            m_module = module;
+            IDictionary<String, String> infos = InfoFields;
+            string icon;
+            infos.TryGetValue("name", out m_name);
+            if (infos.TryGetValue("imageindex", out icon))
+                int.TryParse(icon, out m_icon);
+        }
+
         public virtual unsafe IDictionary<String, String> InfoFields
         {
             get
