@@ -398,9 +398,9 @@ namespace qualelia.nordaVo
                     StopIncrementalRead();
                     long step = this.xBase;
                     // Trims the reported count for the steps that went past m_stopTime. For
-                    // example, with xBase 10, m_stopTime 100 and nextX 125 after the move, this
-                    // subtracts (10 - 100 + 125) / 10 = 3.
-                    samples -= (int)((step - m_stopTime + nextX) / step);
+                    // example, with xBase 10, m_stopTime 100 and nextX 125 after the move, the
+                    // steps at 105 and 115 were past it: this subtracts (125 - 100) / 10 = 2.
+                    samples -= (int)((nextX - m_stopTime) / step);
                     return;
                 }
                 if (bufferedIterators.Count > 0)

@@ -339,6 +339,7 @@ namespace qualelia.nordaVo
                 m_infofields["Module_name_" + kvp.Key] = kvp.Value;
             foreach (var kvp in groupIndexedONID)
                 m_infofields["Group_name_" + kvp.Key] = kvp.Value;
+            m_bDirty = false;
         }
 
         /// <summary>
