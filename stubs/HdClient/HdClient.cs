@@ -181,8 +181,9 @@ namespace qualelia.HD.Client
             int slash = hdId.LastIndexOf('/');
             foreach (HdReaderStore store in Stores)
             {
-                if (store.Id.StoreName == hdId.Substring(0, slash) && store.FindSignal(hdId.Substring(slash + 1)) != null)
-                    return store.FindSignal(hdId.Substring(slash + 1));
+                HdSignal signal = store.Id.StoreName == hdId.Substring(0, slash) ? store.FindSignal(hdId.Substring(slash + 1)) : null;
+                if (signal != null)
+                    return signal;
             }
             throw new ArgumentException("No signal " + hdId + " on the HD server" + (m_error == null ? "" : ": " + m_error));
         }
