@@ -103,6 +103,34 @@ namespace qualelia.nordaVo.Tests
                 reader.Channels[3].QueryNEData(out times, out data);
                 Assert.Equal(new[] { 180, 182 }, data);
             }
+            using (QualeliaFileReader reader = Open(TestFiles.Plant.Replace("$PDA_typ:Real", "$PDA_typ:Int64").Replace("data:1.5\ndata:2.5", "data:9007199254740993\ndata:9223372036854775807")))
+            {
+                float timeBase, offset;
+                object data;
+                reader.RawMode = true;
+                reader.Channels[1].QueryTimeBasedData(out timeBase, out offset, out data);
+                Assert.Equal(new[] { 9007199254740993L, long.MaxValue }, data);
+            }
+        }
+
+        [Fact]
+        public void RawModeAndPreLoadSetBeforeOpenHoldForEachOpen()
+        {
+            string fileName = TestFiles.Write(TestFiles.Plant);
+            using (QualeliaFileReader reader = new QualeliaFileReader())
+            {
+                reader.RawMode = true;
+                reader.PreLoad = true;
+                reader.Open(fileName);
+                reader.Close();
+                reader.Open(fileName);
+                Assert.Equal(ChannelTypeEnum.Int16, reader.Channels[0].ChannelType);
+                File.WriteAllText(fileName, TestFiles.Plant.Replace("data:2.5", "data:7.5"));
+                float timeBase, offset;
+                object data;
+                reader.Channels[1].QueryTimeBasedData(out timeBase, out offset, out data);
+                Assert.Equal(new[] { 1.5f, 2.5f }, data);
+            }
         }
 
         [Fact]

@@ -62,10 +62,13 @@ namespace qualelia.nordaVo.Tests
             Assert.Equal("File not opened", Assert.Throws<InvalidOperationException>(() => reader.InfoFields).Message);
             reader.Open(TestFiles.Write(TestFiles.Plant));
             QualeliaModuleReader module = reader.Modules[1];
+            QualeliaChannelReader channel = reader.Channels[0];
             reader.Close();
             Assert.Equal("File not opened", Assert.Throws<InvalidOperationException>(() => reader.InfoFields).Message);
             Assert.Equal("File not opened", Assert.Throws<InvalidOperationException>(() => reader.StartTime).Message);
+            reader.Open(TestFiles.Write(TestFiles.Plant.Replace("name:Force", "name:Pressure")));
             Assert.Equal("File not opened", Assert.Throws<InvalidOperationException>(() => module.InfoFields).Message);
+            Assert.Equal("File not opened", Assert.Throws<InvalidOperationException>(() => channel.Name).Message);
             reader.Dispose();
             reader.Dispose();
         }
@@ -117,6 +120,11 @@ namespace qualelia.nordaVo.Tests
                 string[] texts;
                 reader.Channels[4].QueryNEData(out times, out texts);
                 Assert.Equal(new[] { "door closed", "setpoint: 190" }, texts);
+
+                reader.OpenForUpdate(fileName, password);
+                reader.InfoFields["line"] = "press 4";
+                reader.Open(fileName, password);
+                Assert.Equal("press 4", reader.InfoFields["line"]);
                 reader.Dispose();
                 Assert.Equal(password != null, File.ReadAllText(fileName).Contains("encrypted"));
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 
 namespace qualelia.nordaVo
 {
@@ -13,6 +14,7 @@ namespace qualelia.nordaVo
         internal CHeader* m_header;
         internal List<string> m_samples = new List<string>();
         QualeliaFileReader m_reader;
+        FileClosedSignaller m_bFileClosed;
         ChannelID m_id;
         string m_key;
         Array m_incData;
@@ -21,6 +23,7 @@ namespace qualelia.nordaVo
         internal QualeliaFileChannelReader(QualeliaFileReader reader, ChannelID id, string key)
         {
             m_reader = reader;
+            m_bFileClosed = reader.m_bFileClosed;
             m_id = id;
             m_key = key;
             m_header = (CHeader*)Module1.@new((uint)sizeof(CHeader));
@@ -39,7 +42,7 @@ namespace qualelia.nordaVo
         {
             get
             {
-                if (m_reader.m_bFileClosed.fileClosed)
+                if (m_bFileClosed.fileClosed)
                     throw new InvalidOperationException("File not opened");
                 return new InfoFieldDictionary(m_reader.m_file, m_header);
             }
@@ -73,9 +76,15 @@ namespace qualelia.nordaVo
             string offset = Info("xoffset");
             xOffset = offset.Length == 0 ? 0f : (float)QualeliaFileReader.ParseDouble(offset);
             List<string> samples = Samples();
-            Array values = Array.CreateInstance(ElementType(), samples.Count);
+            Type type = ElementType();
+            Array values = Array.CreateInstance(type, samples.Count);
             for (int i = 0; i < samples.Count; ++i)
-                values.SetValue(Convert.ChangeType(QualeliaFileReader.ParseDouble(samples[i]), ElementType()), i);
+            {
+                if (type == typeof(long))
+                    values.SetValue(long.Parse(samples[i], CultureInfo.InvariantCulture), i);
+                else
+                    values.SetValue(Convert.ChangeType(QualeliaFileReader.ParseDouble(samples[i]), type), i);
+            }
             data = values;
         }
 

@@ -22,9 +22,17 @@ namespace qualelia.nordaVo
         bool m_bEncrypted;
         internal List<QualeliaFileChannelReader> m_channels = new List<QualeliaFileChannelReader>();
 
-        public QualeliaFileReader()
+        /// <summary>
+        /// Creates the native file, which lives until CleanupUnmanaged and keeps RawMode and
+        /// PreLoad over every Open.
+        /// </summary>
+        public unsafe QualeliaFileReader()
         {
             m_bFileClosed = new FileClosedSignaller(true);
+            m_file = (CQualeliaFile*)Module1.@new((uint)sizeof(CQualeliaFile));
+            fn* head = (fn*)Module1.@new((uint)sizeof(fn));
+            head->_Next = head->_Prev = head;
+            m_file->m_modules._Myhead = head;
         }
 
         ~QualeliaFileReader()
@@ -41,15 +49,9 @@ namespace qualelia.nordaVo
         /// <param name="forUpdate">whether the info fields may change</param>
         public unsafe void Open(string fileName, string password, bool forUpdate)
         {
+            Close();
             bool encrypted;
             string[] lines = ReadLines(fileName, password, out encrypted);
-            Close();
-
-            m_file = (CQualeliaFile*)Module1.@new((uint)sizeof(CQualeliaFile));
-            fn* head = (fn*)Module1.@new((uint)sizeof(fn));
-            head->_Next = head->_Prev = head;
-            m_file->m_modules._Myhead = head;
-            m_file->AllowModifications = forUpdate ? 1 : 0;
             m_fileName = fileName;
             m_password = password;
             m_bEncrypted = encrypted;
@@ -60,9 +62,10 @@ namespace qualelia.nordaVo
             }
             catch
             {
-                CleanupUnmanaged();
+                Close();
                 throw;
             }
+            m_file->AllowModifications = forUpdate ? 1 : 0;
         }
 
         /// <summary>
@@ -72,13 +75,26 @@ namespace qualelia.nordaVo
         {
             if (m_file != null && m_file->AllowModifications != 0)
                 Write();
-            CleanupUnmanaged();
+            Free();
         }
 
         /// <summary>
-        /// Frees the native file, its modules and its channel headers.
+        /// Frees the native file.
         /// </summary>
         unsafe void CleanupUnmanaged()
+        {
+            Free();
+            if (m_file == null)
+                return;
+            Module1.delete(m_file->m_modules._Myhead, (uint)sizeof(fn));
+            Module1.delete(m_file, (uint)sizeof(CQualeliaFile));
+            m_file = null;
+        }
+
+        /// <summary>
+        /// Frees what Open read: the file's info fields, its modules and its channel headers.
+        /// </summary>
+        unsafe void Free()
         {
             m_bFileClosed.fileClosed = true;
             if (m_file == null)
@@ -97,10 +113,11 @@ namespace qualelia.nordaVo
                 Module1.delete(node, (uint)sizeof(fn));
                 node = next;
             }
-            Module1.delete(head, (uint)sizeof(fn));
+            head->_Next = head->_Prev = head;
+            m_file->m_modules._Mysize = 0;
             CHeader.Free(&m_file->m_header);
-            Module1.delete(m_file, (uint)sizeof(CQualeliaFile));
-            m_file = null;
+            m_file->m_header = default(CHeader);
+            m_file->AllowModifications = 0;
         }
 
         unsafe void Parse(string[] lines)
@@ -266,7 +283,11 @@ namespace qualelia.nordaVo
                     aes.Key = Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32);
                     byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), iv);
                     string version = text.Substring(0, text.IndexOfAny(new char[] { '\r', '\n' }));
-                    text = version + " encrypted\r\n" + Convert.ToBase64String([.. salt, .. iv, .. cipher]) + "\r\n";
+                    byte[] blob = new byte[salt.Length + iv.Length + cipher.Length];
+                    salt.CopyTo(blob, 0);
+                    iv.CopyTo(blob, salt.Length);
+                    cipher.CopyTo(blob, salt.Length + iv.Length);
+                    text = version + " encrypted\r\n" + Convert.ToBase64String(blob) + "\r\n";
                 }
             }
             File.WriteAllText(fileName, text, new UTF8Encoding(false));
