@@ -20,8 +20,11 @@ namespace qualelia.nordaVo
             m_startTime = reader.m_startTime;
             m_stopTime = reader.m_stopTime;
             m_reqTimeBase = reader.m_reqTimeBase;
-            string tag = channel.GetID().Tag;
-            m_aggregate = tag == "max" ? HdTimeAggregate.Max : tag == "min" ? HdTimeAggregate.Min : HdTimeAggregate.Avg;
+            m_aggregate = HdTimeAggregate.Avg;
+            if (channel.GetID().Tag == "max")
+                m_aggregate = HdTimeAggregate.Max;
+            else if (channel.GetID().Tag == "min")
+                m_aggregate = HdTimeAggregate.Min;
             myLock = new object();
             m_waitEvent = new AutoResetEvent(false);
             m_HdChannel = reader.m_hdReader.ChannelManager.AddReference(channel.HDString());
