@@ -3,6 +3,7 @@
 // the members are those that qualelia.nordaVo calls, plus what a test needs to fill the server.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using qualelia.HD.Client.Interfaces;
 
@@ -20,8 +21,7 @@ namespace qualelia.HD.Common
         TimeAnalog,
         TimeDigital,
         TimeText,
-        TimeCamera,
-        LengthAnalog
+        TimeCamera
     }
 
     public class HdStoreId
@@ -103,6 +103,11 @@ namespace qualelia.HD.Common
         public double ScaleOffset;
         public HdSignalText Text = new HdSignalText();
 
+        /// <summary>
+        /// References that readers hold: AddReference counts up, RemoveReferences down.
+        /// </summary>
+        public int References;
+
         public string[] GetInfoStrings(string key)
         {
             string[] values;
@@ -137,20 +142,20 @@ namespace qualelia.HD.Common
         {
             int id = Interlocked.Increment(ref s_lastRequestId);
             List<IHdTimeIterator[]> blocks = Answer(start, stop, timebase, aggregates);
-            ThreadPool.QueueUserWorkItem(delegate
+            new Thread(delegate()
             {
                 if (blocks.Count == 0)
                     callback(~id, null, null, null);
                 for (int i = 0; i < blocks.Count; ++i)
                     callback(i == blocks.Count - 1 ? ~id : id, blocks[i][0], blocks[i][1], blocks[i][2]);
-            });
+            }).Start();
             return id;
         }
 
         /// <summary>
         /// Windows of the actual time base (the larger of the requested one and the sample
-        /// spacing) from start on; each window with samples gives one value of each aggregate.
-        /// The blocks follow each other without a gap.
+        /// spacing) from the first window with a sample up to stop; each window gives one value of
+        /// each aggregate, and a window without samples holds the last value.
         /// </summary>
         List<IHdTimeIterator[]> Answer(long start, long stop, long timebase, HdTimeAggregate aggregates)
         {
@@ -163,28 +168,19 @@ namespace qualelia.HD.Common
                     spacing = Math.Min(spacing, m_samples.Keys[i] - m_samples.Keys[i - 1]);
                 if (spacing != long.MaxValue)
                     timebase = Math.Max(timebase, spacing);
-                double sum = 0;
-                int count = 0;
-                foreach (KeyValuePair<long, double> sample in m_samples)
+                int next = 0;
+                while (next < m_samples.Count && m_samples.Keys[next] < start)
+                    next++;
+                long window = next < m_samples.Count && m_samples.Keys[next] < stop ? start + (m_samples.Keys[next] - start) / timebase * timebase : stop;
+                for (; window < stop; window += timebase)
                 {
-                    if (sample.Key < start || sample.Key >= stop)
-                        continue;
-                    long window = start + (sample.Key - start) / timebase * timebase;
-                    if (x.Count == 0 || x[x.Count - 1] != window)
-                    {
-                        x.Add(window);
-                        values[0].Add(0);
-                        values[1].Add(sample.Value);
-                        values[2].Add(sample.Value);
-                        sum = 0;
-                        count = 0;
-                    }
-                    int last = x.Count - 1;
-                    sum += sample.Value;
-                    count++;
-                    values[0][last] = sum / count;
-                    values[1][last] = Math.Min(values[1][last], sample.Value);
-                    values[2][last] = Math.Max(values[2][last], sample.Value);
+                    List<double> samples = new List<double>();
+                    for (; next < m_samples.Count && m_samples.Keys[next] < Math.Min(window + timebase, stop); next++)
+                        samples.Add(m_samples.Values[next]);
+                    x.Add(window);
+                    values[0].Add(samples.Count > 0 ? samples.Average() : values[0][x.Count - 2]);
+                    values[1].Add(samples.Count > 0 ? samples.Min() : values[1][x.Count - 2]);
+                    values[2].Add(samples.Count > 0 ? samples.Max() : values[2][x.Count - 2]);
                 }
             }
 
@@ -193,12 +189,11 @@ namespace qualelia.HD.Common
             for (int first = 0; first < x.Count; first += BlockWindows)
             {
                 int n = Math.Min(BlockWindows, x.Count - first);
-                long xStart = first == 0 ? x[0] : x[first - 1] + timebase;
                 IHdTimeIterator[] block = new IHdTimeIterator[3];
                 for (int a = 0; a < 3; ++a)
                 {
                     if ((aggregates & (HdTimeAggregate)(1 << a)) != 0)
-                        block[a] = (IHdTimeIterator)Activator.CreateInstance(iteratorType, this, x.GetRange(first, n), values[a].GetRange(first, n), xStart, timebase);
+                        block[a] = (IHdTimeIterator)Activator.CreateInstance(iteratorType, this, x.GetRange(first, n), values[a].GetRange(first, n), x[first], timebase);
                 }
                 blocks.Add(block);
             }

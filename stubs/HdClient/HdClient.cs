@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Threading;
 using qualelia.HD.Client.Interfaces;
 using qualelia.HD.Common;
 
@@ -178,6 +179,28 @@ namespace qualelia.HD.Client
 
         public IHdTimeChannel AddReference(string hdId)
         {
+            HdSignal signal = FindSignal(hdId);
+            if (signal == null)
+                throw new ArgumentException("No signal " + hdId + " on the HD server" + (m_error == null ? "" : ": " + m_error));
+            Interlocked.Increment(ref signal.References);
+            return signal;
+        }
+
+        public void RemoveReferences(string[] hdIds)
+        {
+            foreach (string hdId in hdIds)
+            {
+                HdSignal signal = FindSignal(hdId);
+                if (signal != null)
+                    Interlocked.Decrement(ref signal.References);
+            }
+        }
+
+        /// <summary>
+        /// The signal of a "store/signal id", or null.
+        /// </summary>
+        HdSignal FindSignal(string hdId)
+        {
             int slash = hdId.LastIndexOf('/');
             foreach (HdReaderStore store in Stores)
             {
@@ -185,14 +208,7 @@ namespace qualelia.HD.Client
                 if (signal != null)
                     return signal;
             }
-            throw new ArgumentException("No signal " + hdId + " on the HD server" + (m_error == null ? "" : ": " + m_error));
-        }
-
-        /// <summary>
-        /// The stand-in keeps nothing for a reference, so there is nothing to release.
-        /// </summary>
-        public void RemoveReferences(string[] hdIds)
-        {
+            return null;
         }
 
         public void Dispose()

@@ -93,6 +93,7 @@ namespace qualelia.nordaVo
             m_name = name;
             m_infoFields["name"] = name;
             m_infoFields["unit"] = Unit;
+            expectedType = ChannelType;
         }
 
         /// <summary>
@@ -143,7 +144,7 @@ namespace qualelia.nordaVo
         }
 
         /// <summary>
-        /// The type of the data last delivered; before any data, that of the signal's kind.
+        /// The type of the data last delivered; before any data, that of the signal's raw type.
         /// </summary>
         public override ChannelTypeEnum ChannelType
         {
@@ -153,7 +154,21 @@ namespace qualelia.nordaVo
                     return cachedOrigType;
                 if (m_signal.Type == LogicalType.TimeText)
                     return ChannelTypeEnum.Text;
-                return m_signal.Type == LogicalType.TimeDigital ? ChannelTypeEnum.Digital : ChannelTypeEnum.Real;
+                switch (Type.GetTypeCode(m_signal.RawType))
+                {
+                    case TypeCode.Boolean:
+                        return ChannelTypeEnum.Digital;
+                    case TypeCode.Int16:
+                        return ChannelTypeEnum.Int16;
+                    case TypeCode.Int32:
+                        return ChannelTypeEnum.Int32;
+                    case TypeCode.Int64:
+                        return ChannelTypeEnum.Int64;
+                    case TypeCode.Double:
+                        return ChannelTypeEnum.Double;
+                    default:
+                        return ChannelTypeEnum.Real;
+                }
             }
         }
 

@@ -354,8 +354,8 @@ namespace qualelia.nordaVo
 		}
 
         /// <summary>
-        /// Safe to call repeatedly: the references are released only while a queue exists, and
-        /// m_bAtEnd is set every time.
+        /// Safe to call repeatedly: the reference is released only once, and m_bAtEnd is set every
+        /// time.
         /// </summary>
         public void StopIncrementalRead()
         {
@@ -363,7 +363,10 @@ namespace qualelia.nordaVo
             {
                 m_bufferedIterators.Clear();
                 m_bufferedIterators = null;
-
+            }
+            if (m_HdChannel != null)
+            {
+                m_HdChannel = null;
                 m_channel.m_qualeliaHDReader.m_hdReader.ChannelManager.RemoveReferences(new string[] { m_channel.HDString() });
             }
 
