@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using msclr.interop;
 using Xunit;
 
 namespace qualelia.nordaVo.Tests
@@ -128,6 +129,17 @@ namespace qualelia.nordaVo.Tests
                 reader.Dispose();
                 Assert.Equal(password != null, File.ReadAllText(fileName).Contains("encrypted"));
             }
+        }
+
+        [Fact]
+        public unsafe void InfoFieldStringsAreFreedOnceWhenTheirContextIsDisposedTwice()
+        {
+            char* text;
+            marshal_context context = new marshal_context();
+            context._clean_up_list.AddLast(new WideStringContextNode(&text, "kim"));
+            Assert.Equal("kim", new string(text));
+            context.Dispose();
+            context.Dispose();
         }
     }
 }

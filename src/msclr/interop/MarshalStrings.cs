@@ -60,10 +60,12 @@ namespace msclr.interop
 
         private void disposeUnmanaged()
         {
-            // A zero handle is skipped, so disposing a node that owns no buffer does nothing.
+            // A zero handle is skipped, and the handle is zeroed once freed, so disposing a node
+            // again does nothing.
             if (this._ip != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(this._ip);
+                this._ip = IntPtr.Zero;
             }
         }
 
