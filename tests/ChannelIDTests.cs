@@ -41,6 +41,23 @@ namespace qualelia.nordaVo.Tests
         }
 
         [Fact]
+        public void IdsThatAreEqualHashAndCompareEqual()
+        {
+            ChannelID avg = ChannelID.Parse("1:1:0");
+            ChannelID max = new ChannelID(1, 1, false, 0, false, "max");
+            ChannelID plain = new ChannelID(4, 7, true);
+            ChannelID plainSorted = new ChannelID(4, 7, true) { DigitalSort = true, IsSubChannel = false };
+            ChannelID expression = new ChannelID(3);
+            Assert.True(avg.Equals(max) && avg == max && !(avg != max));
+            Assert.True(plain.Equals(plainSorted) && plain == plainSorted);
+            HashSet<ChannelID> ids = new HashSet<ChannelID> { avg, plain, expression };
+            Assert.Contains(max, ids);
+            Assert.Contains(plainSorted, ids);
+            Assert.Contains(new ChannelID(4) { ExpressionNumber = 3, ModuleNumber = 9 }, ids);
+            Assert.False(avg == ChannelID.Parse("1:1:1") || avg == null);
+        }
+
+        [Fact]
         public void PlainChannelIdHasNoSubChannel()
         {
             ChannelID id = new ChannelID(4, 7, true);

@@ -114,14 +114,11 @@ namespace qualelia.nordaVo
             m_tag = String.IsNullOrEmpty(tag) ? "" : tag;
         }
 
-        /// <summary>
-        /// Expression ids leave m_tag null. GetHashCode and CompareTo dereference m_tag, so those
-        /// calls on such an id throw NullReferenceException.
-        /// </summary>
         internal ChannelID(int exprNr)
         {
             m_isExpression = true;
             m_expressionNr = exprNr;
+            m_tag = "";
         }
 
         private ChannelID() { m_tag = ""; }
@@ -262,15 +259,16 @@ namespace qualelia.nordaVo
         /// <returns>The hashcode for this ChannelID</returns>
         public override int GetHashCode()
         {
+            // Only the fields that Equals compares feed the hash, so equal ids hash alike.
+            if (m_isExpression)
+                return 8 ^ m_expressionNr;
             int dig = m_digital ? 1 : 0;
-            int ds = m_digitalSort ? 2 : 0;
+            int ds = m_isSubChannel && m_digitalSort ? 2 : 0;
             int sc = m_isSubChannel ? 4 : 0;
-            int ex = m_isExpression ? 8 : 0;
-            int other = m_tag.GetHashCode() ^ m_expressionNr;
+            int sub = m_isSubChannel ? m_subChannelNr : 0;
             // Precedence matters here: + binds tighter than ^, so the flag bits are summed first
-            // and then XORed in. Fields outside Equals, such as the tag and the subchannel number
-            // of a non-subchannel id, still feed the hash, so equal ids can hash differently.
-            return m_subChannelNr ^ m_nrInModule ^ m_moduleNr ^ ex + sc + ds + dig ^ other;
+            // and then XORed in.
+            return sub ^ m_nrInModule ^ m_moduleNr ^ sc + ds + dig;
         }
 
         /// <summary>
@@ -464,8 +462,8 @@ namespace qualelia.nordaVo
         /// <returns>whether this and id are equal</returns>
         public bool Equals(ChannelID id)
         {
-            // This goes through the overloaded == operator, which for a non-null left side calls
-            // CompareTo. Passing a null id lands in CompareTo's null check and yields false.
+            // This goes through the overloaded == operator, whose left side is null here only when
+            // id is null.
             if (id == null)
                 return false;
 
@@ -573,11 +571,10 @@ namespace qualelia.nordaVo
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool operator ==(ChannelID a, ChannelID b)
         {
-            // Equality through == uses CompareTo, which also compares tags. Equals ignores tags,
-            // so == and Equals can disagree for ids that differ only by tag.
+            // Equality through == follows Equals, which ignores tags, unlike CompareTo.
             if(object.ReferenceEquals(a, null))
                 return object.ReferenceEquals(b, null); //if a is null, then return true if b is null, else return false  
-            return a.CompareTo(b) == 0;
+            return a.Equals(b);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -586,7 +583,7 @@ namespace qualelia.nordaVo
         {
             if (object.ReferenceEquals(a, null))
                 return !object.ReferenceEquals(b, null); //if a is null, then return true if b is not null, else return false  
-            return a.CompareTo(b) != 0;
+            return !a.Equals(b);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
