@@ -172,6 +172,7 @@ namespace qualelia.nordaVo.Tests
         {
             using (QualeliaFileSplitter splitter = new QualeliaFileSplitter())
             {
+                Assert.Throws<UnauthorizedAccessException>(() => splitter.Open(TestFiles.Write(TestFiles.Plant, "pw"), "wrong"));
                 splitter.Open(TestFiles.Write(TestFiles.Plant), null);
                 Assert.Throws<Exception>(() => splitter.Open(TestFiles.Write(TestFiles.Plant), null));
                 splitter.Close();

@@ -64,7 +64,17 @@ namespace qualelia.nordaVo
 
             this.password = password;
             this.srcFile = new QualeliaFileReader();
-            this.srcFile.Open(fileName, password);
+            try
+            {
+                this.srcFile.Open(fileName, password);
+            }
+            catch
+            {
+                // A failed Open releases the reader, so the next Open can start afresh.
+                this.srcFile.Dispose();
+                this.srcFile = null;
+                throw;
+            }
             // Raw mode is turned on after Open, before the channels are read.
             this.srcFile.RawMode = true;
 
