@@ -359,18 +359,21 @@ namespace qualelia.nordaVo
         /// </summary>
         public void StopIncrementalRead()
         {
-            if (m_bufferedIterators != null)
+            lock (myLock)
             {
-                m_bufferedIterators.Clear();
-                m_bufferedIterators = null;
-            }
-            if (m_HdChannel != null)
-            {
-                m_HdChannel = null;
-                m_channel.m_qualeliaHDReader.m_hdReader.ChannelManager.RemoveReferences(new string[] { m_channel.HDString() });
-            }
+                if (m_bufferedIterators != null)
+                {
+                    m_bufferedIterators.Clear();
+                    m_bufferedIterators = null;
+                }
+                if (m_HdChannel != null)
+                {
+                    m_HdChannel = null;
+                    m_channel.m_qualeliaHDReader.m_hdReader.ChannelManager.RemoveReferences(new string[] { m_channel.HDString() });
+                }
 
-            m_bAtEnd = true;
+                m_bAtEnd = true;
+            }
         }
 
 
@@ -381,44 +384,47 @@ namespace qualelia.nordaVo
         /// </summary>
         public void SkipIncrementalRead(ref int samples)
         {
-            int count = samples;
-            if (count != 0)
+            lock (myLock)
             {
-                if (m_bAtEnd)
+                int count = samples;
+                if (count != 0)
                 {
-                    samples = 0;
-                    return;
-                }
-                Queue<IHdTimeIterator> bufferedIterators = m_bufferedIterators;
-                if (bufferedIterators == null)
-                {
-                    throw new InvalidOperationException("Incremental read not initialized");
-                }
-                // Moves nextX forward by count whole xBase steps.
-                nextX = xBase * count + nextX;
-                if (nextX >= m_stopTime)
-                {
-                    StopIncrementalRead();
-                    long step = this.xBase;
-                    // Trims the reported count for the steps that went past m_stopTime. For
-                    // example, with xBase 10, m_stopTime 100 and nextX 125 after the move, the
-                    // steps at 105 and 115 were past it: this subtracts (125 - 100) / 10 = 2.
-                    samples -= (int)((nextX - m_stopTime) / step);
-                    return;
-                }
-                if (bufferedIterators.Count > 0)
-                {
-                    // Drops buffered blocks that end at or before the new position. The break
-                    // stops before Peek would run on an empty queue.
-                    while (m_bufferedIterators.Peek().XStop <= this.nextX)
+                    if (m_bAtEnd)
                     {
-                        m_bufferedIterators.Dequeue();
-                        if (m_bufferedIterators.Count <= 0)
-                        {
-                            break;
-                        }
+                        samples = 0;
+                        return;
                     }
-                    return;
+                    Queue<IHdTimeIterator> bufferedIterators = m_bufferedIterators;
+                    if (bufferedIterators == null)
+                    {
+                        throw new InvalidOperationException("Incremental read not initialized");
+                    }
+                    // Moves nextX forward by count whole xBase steps.
+                    nextX = xBase * count + nextX;
+                    if (nextX >= m_stopTime)
+                    {
+                        StopIncrementalRead();
+                        long step = this.xBase;
+                        // Trims the reported count for the steps that went past m_stopTime. For
+                        // example, with xBase 10, m_stopTime 100 and nextX 125 after the move, the
+                        // steps at 105 and 115 were past it: this subtracts (125 - 100) / 10 = 2.
+                        samples -= (int)((nextX - m_stopTime) / step);
+                        return;
+                    }
+                    if (bufferedIterators.Count > 0)
+                    {
+                        // Drops buffered blocks that end at or before the new position. The break
+                        // stops before Peek would run on an empty queue.
+                        while (m_bufferedIterators.Peek().XStop <= this.nextX)
+                        {
+                            m_bufferedIterators.Dequeue();
+                            if (m_bufferedIterators.Count <= 0)
+                            {
+                                break;
+                            }
+                        }
+                        return;
+                    }
                 }
             }
         }

@@ -76,26 +76,29 @@ namespace qualelia.nordaVo
         /// </summary>
         internal void IncrementalRead(ref int samples)
         {
-            sampleCount = 0;
-            data = null;
-            if (m_bAtEnd)
+            lock (myLock)
             {
+                sampleCount = 0;
+                data = null;
+                if (m_bAtEnd)
+                {
+                    PointerToObject();
+                    samples = 0;
+                    return;
+                }
+                m_incStopTime = Math.Min(m_stopTime, nextX + xBase * Math.Max(0, samples));
+                Allocate();
+                while (m_bufferedIterators.Count > 0)
+                {
+                    IHdTimeIterator iterator = m_bufferedIterators.Peek();
+                    InsertVals(iterator);
+                    if (iterator.XStop > nextX)
+                        break;
+                    m_bufferedIterators.Dequeue();
+                }
+                samples = sampleCount;
                 PointerToObject();
-                samples = 0;
-                return;
             }
-            m_incStopTime = Math.Min(m_stopTime, nextX + xBase * Math.Max(0, samples));
-            Allocate();
-            while (m_bufferedIterators.Count > 0)
-            {
-                IHdTimeIterator iterator = m_bufferedIterators.Peek();
-                InsertVals(iterator);
-                if (iterator.XStop > nextX)
-                    break;
-                m_bufferedIterators.Dequeue();
-            }
-            samples = sampleCount;
-            PointerToObject();
         }
 
         private unsafe void AllocDig() { ptrData = AllocSamples(sizeof(bool)); }
