@@ -79,8 +79,8 @@ namespace qualelia.nordaVo
         }
 
         /// <summary>
-        /// Frees any existing iterator and starts a new one at the first module, so Current is
-        /// valid without a MoveNext.
+        /// Frees any existing iterator and starts a new one on the list head, before the first
+        /// module, so the next MoveNext moves to the first module.
         /// </summary>
         public virtual void Reset()
         {
@@ -93,7 +93,7 @@ namespace qualelia.nordaVo
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);
-                *(fn**)pIt = *p;
+                *(fn**)pIt = (fn*)p;
             }
         }
 

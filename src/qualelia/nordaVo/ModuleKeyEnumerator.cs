@@ -58,8 +58,8 @@ namespace qualelia.nordaVo
         #region IEnumerator<Int32> Members
 
         /// <summary>
-        /// Replaces any iterator with a new one on the first module, not before it as
-        /// IEnumerator.Reset usually does.
+        /// Replaces any iterator with a new one on the list head, before the first module, as
+        /// IEnumerator.Reset does.
         /// </summary>
         public virtual void Reset()
         {
@@ -70,7 +70,7 @@ namespace qualelia.nordaVo
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);
-                *(fn**)pIt = *p;
+                *(fn**)pIt = (fn*)p;
             }
             else
                 pIt = null;

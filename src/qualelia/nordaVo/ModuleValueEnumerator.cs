@@ -76,7 +76,7 @@ namespace qualelia.nordaVo
 
 
         /// <summary>
-        /// After Reset, Current already refers to the first module, unlike the usual rule that
+        /// After Reset, the iterator stands on the list head, before the first module, so
         /// MoveNext must come first.
         /// </summary>
         public virtual void Reset()
@@ -88,7 +88,7 @@ namespace qualelia.nordaVo
             if (pIt != null)
             {
                 fn** p = *(fn***)(((byte*)m_reader.m_file) + 136);
-                *(fn**)pIt = *p;
+                *(fn**)pIt = (fn*)p;
             }
             else
                 pIt = null;
